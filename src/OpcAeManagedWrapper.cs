@@ -1,0 +1,197 @@
+using System;
+
+namespace QuataTro
+{
+    public partial class OpcAeManagedWrapper
+    {
+        private Guid m_ServerClsid;
+        private byte[] m_ClsidBytes;
+        private string m_ServerCLSIDStr;
+        private string m_ServerName;
+        private string m_ServerDescription;
+        private string m_ServerPath;
+        private bool m_TraceVariableEnabled;
+        private string m_TraceVariable;
+        private unsafe CEventServerContainer* m_pEventServerContainer;
+        private bool m_IsRegistered;
+        private unsafe CCriticalSection* m_pCriticalSectionAlarmEventServerSource;
+        private unsafe CPtrArray* m_pArrayCon;
+        private unsafe CPtrArray* m_pArrayConToBeDeleted;
+        private static string m_OpcAeCatid;
+
+        // Constructor
+        public OpcAeManagedWrapper()
+        {
+        }
+
+        public unsafe uint GetPrimaryLanguage()
+        {
+            return BufaceEventServerContainer.GetPrimaryLanguage(m_pEventServerContainer);
+        }
+
+        public unsafe void SetPrimaryLanguage(int lcid)
+        {
+            BufaceEventServerContainer.SetPrimaryLanguage(m_pEventServerContainer, lcid);
+        }
+
+        public unsafe uint GetAlternateLanguage()
+        {
+            return BufaceEventServerContainer.GetAlternateLanguage(m_pEventServerContainer);
+        }
+
+        public unsafe void SetAlternateLanguage(int lcid)
+        {
+            BufaceEventServerContainer.SetAlternateLanguage(m_pEventServerContainer, lcid);
+        }
+
+        public unsafe int GetBufferTime()
+        {
+            return (int)BufaceEventServerContainer.GetBufferTime(m_pEventServerContainer);
+        }
+
+        public unsafe int GetMaxSize()
+        {
+            return (int)BufaceEventServerContainer.GetMaxSize(m_pEventServerContainer);
+        }
+
+        /// <summary>
+        /// Shuts the server down before deleting the container, and nulls the pointer so a repeated
+        /// call does nothing.
+        /// </summary>
+        public unsafe void Shutdown()
+        {
+            if (m_pEventServerContainer != null)
+            {
+                BufaceEventServerContainer.Shutdown(m_pEventServerContainer);
+                BufaceEventServerContainer.Delete(m_pEventServerContainer);
+                m_pEventServerContainer = null;
+
+            }
+        }
+
+        /// <summary>
+        /// Each part is cast to ushort, so values outside 0 to 65535 wrap; for example 65536
+        /// becomes 0. Does nothing when there is no container.
+        /// </summary>
+        public unsafe void SetVersion(int major, int minor, int build)
+        {
+
+            if (m_pEventServerContainer != null)
+            {
+                BufaceEventServerContainer.SetVersion(m_pEventServerContainer, (ushort)major, (ushort)minor, (ushort)build);
+            }
+        }
+
+        /// <summary>
+        /// Does nothing when there is no server container.
+        /// </summary>
+        public unsafe void SetServerState(int state)
+        {
+            if (m_pEventServerContainer != null)
+            {
+                BufaceEventServerContainer.SetServerState(m_pEventServerContainer, state);
+            }
+        }
+
+        public unsafe bool StartServer()
+        {
+            return BufaceEventServerContainer.StartServer(m_pEventServerContainer);
+        }
+
+        public unsafe void SetTraceLevel(int level)
+        {
+            BufaceEventServerContainer.SetTraceLevel(m_pEventServerContainer, level); 
+        }
+
+        public unsafe int EventSourceQty()
+        {
+            return BufaceEventServerContainer.EventSourceQty(m_pEventServerContainer);
+        }
+
+        /// <summary>
+        /// Returns false without locking when there is no server container; on true the caller
+        /// holds the source-list critical section.
+        /// </summary>
+        public unsafe bool LockAlarmEventServerSource()
+        {
+            if (m_pEventServerContainer == null) return false;
+            // The field is pinned so its address can be written; the section is fetched from the
+            // container once and reused on later calls.
+            fixed (CCriticalSection** tmp1 = &m_pCriticalSectionAlarmEventServerSource)
+            {
+                if (*tmp1 == null)
+                {
+                    *tmp1 = BufaceEventServerContainer.GetSourceListCriticalSection(m_pEventServerContainer);
+                }
+            }
+            BufaceCriticalSection.Lock(m_pCriticalSectionAlarmEventServerSource);
+            return true;
+        }
+
+        public unsafe void AddEventSourceToOpcAeSymbolMap(QuataTro.Alarms.Common.OpcAeSymbolMap aesym)
+        {
+            COpcAlarmEventSource* pOpcAlarmEventSource = (COpcAlarmEventSource*)aesym.UnmanagedPtr;
+        }
+
+        /// <summary>
+        /// Pushes the pending changed conditions to the server first, and only then deletes the
+        /// retired ones, so no condition is freed before the send has used the list.
+        /// </summary>
+        public unsafe void SendEventChangedList()
+        {
+            BufaceEventServerContainer.SendEventChangedList(m_pEventServerContainer, m_pArrayCon);
+
+            // Null entries in the retired list are skipped rather than deleted.
+            for (int i = 0; i < m_pArrayConToBeDeleted->GetSize(); i++)
+            {
+                COpcCondition* pCondition = (COpcCondition*)m_pArrayConToBeDeleted->ElementAt(i);
+                if (pCondition != null)
+                {
+                    pCondition->Delete();
+                }
+            }
+
+            // Clears the retired list after its conditions are deleted, so a later call never
+            // deletes the same pointer twice.
+            m_pArrayConToBeDeleted->RemoveAll();
+
+            // The changed list is emptied after each send, so every batch holds only changes made
+            // since the previous call.
+            m_pArrayCon->RemoveAll();
+        }
+
+        public unsafe void SetClientQueueSize(int size)
+        {
+            BufaceEventServerContainer.SetClientQueueSize(m_pEventServerContainer, size);
+        }
+
+        public unsafe void SetPerformanceTuning(bool enable)
+        {
+            BufaceEventServerContainer.SetPerformanceTuning(m_pEventServerContainer, enable);
+        }
+
+        public unsafe void UpdateAlarmEventSourceQuality(bool good)
+        {
+            BufaceEventServerContainer.UpdateAlarmEventSourceQuality(m_pEventServerContainer, good);
+        }
+
+        public unsafe int SourceQty()
+        {
+            return BufaceEventServerContainer.SourceQty(m_pEventServerContainer);
+        }
+
+        public unsafe void DeleteProcessAreaNodes()
+        {
+            BufaceEventServerContainer.DeleteProcessAreaNodes(m_pEventServerContainer);
+        }
+
+        /// <summary>
+        /// Finalization is suppressed before the native resources are released.
+        /// </summary>
+        public void Dispose()
+        {
+            GC.SuppressFinalize(this);
+            ReleaseNativeResources();
+        }
+    }
+}
