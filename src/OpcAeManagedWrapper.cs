@@ -20,8 +20,11 @@ namespace QuataTro
         private static string m_OpcAeCatid;
 
         // Constructor
-        public OpcAeManagedWrapper()
+        public unsafe OpcAeManagedWrapper()
         {
+            m_pEventServerContainer = BufaceEventServerContainer.New();
+            m_pArrayCon = CPtrArray.New();
+            m_pArrayConToBeDeleted = CPtrArray.New();
         }
 
         public unsafe uint GetPrimaryLanguage()
@@ -128,9 +131,16 @@ namespace QuataTro
             return true;
         }
 
+        public unsafe void UnlockAlarmEventServerSource()
+        {
+            if (m_pEventServerContainer == null) return;
+            BufaceCriticalSection.Unlock(m_pCriticalSectionAlarmEventServerSource);
+        }
+
         public unsafe void AddEventSourceToOpcAeSymbolMap(QuataTro.Alarms.Common.OpcAeSymbolMap aesym)
         {
             COpcAlarmEventSource* pOpcAlarmEventSource = (COpcAlarmEventSource*)aesym.UnmanagedPtr;
+            BufaceEventServerContainer.AddEventSource(m_pEventServerContainer, pOpcAlarmEventSource);
         }
 
         /// <summary>
@@ -158,6 +168,16 @@ namespace QuataTro
             // The changed list is emptied after each send, so every batch holds only changes made
             // since the previous call.
             m_pArrayCon->RemoveAll();
+        }
+
+        public unsafe void AddChangedCondition(IntPtr condition)
+        {
+            m_pArrayCon->Add((void*)condition);
+        }
+
+        public unsafe void RetireCondition(IntPtr condition)
+        {
+            m_pArrayConToBeDeleted->Add((void*)condition);
         }
 
         public unsafe void SetClientQueueSize(int size)
@@ -192,6 +212,18 @@ namespace QuataTro
         {
             GC.SuppressFinalize(this);
             ReleaseNativeResources();
+        }
+
+        private unsafe void ReleaseNativeResources()
+        {
+            Shutdown();
+            if (m_pArrayCon != null)
+            {
+                CPtrArray.Delete(m_pArrayCon);
+                CPtrArray.Delete(m_pArrayConToBeDeleted);
+                m_pArrayCon = null;
+                m_pArrayConToBeDeleted = null;
+            }
         }
     }
 }

@@ -1,0 +1,9 @@
+using System;
+
+namespace QuataTro.Alarms.Common
+{
+    public class OpcAeSymbolMap
+    {
+        public IntPtr UnmanagedPtr { get; set; }
+    }
+}
