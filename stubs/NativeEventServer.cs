@@ -7,7 +7,6 @@ public unsafe struct CPtrArray
 {
     public void** m_pData;
     public int m_nSize;
-    public int m_nMaxSize;
 
     public static unsafe CPtrArray* New()
     {
@@ -32,11 +31,7 @@ public unsafe struct CPtrArray
 
     public unsafe void Add(void* p)
     {
-        if (m_nSize == m_nMaxSize)
-        {
-            m_nMaxSize = m_nMaxSize * 2 + 4;
-            m_pData = (void**)NativeMemory.Realloc(m_pData, (nuint)(m_nMaxSize * sizeof(void*)));
-        }
+        m_pData = (void**)NativeMemory.Realloc(m_pData, (nuint)((m_nSize + 1) * sizeof(void*)));
         m_pData[m_nSize++] = p;
     }
 

@@ -8,10 +8,9 @@ using Xunit;
 
 public unsafe class OpcAeManagedWrapperTests
 {
-    private static CEventServerContainer* Container(OpcAeManagedWrapper wrapper)
+    private static void* Field(OpcAeManagedWrapper wrapper, string name)
     {
-        FieldInfo field = typeof(OpcAeManagedWrapper).GetField("m_pEventServerContainer", BindingFlags.NonPublic | BindingFlags.Instance);
-        return (CEventServerContainer*)Pointer.Unbox(field.GetValue(wrapper));
+        return Pointer.Unbox(typeof(OpcAeManagedWrapper).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(wrapper));
     }
 
     [Fact]
@@ -30,7 +29,7 @@ public unsafe class OpcAeManagedWrapperTests
     {
         var wrapper = new OpcAeManagedWrapper();
         wrapper.SetVersion(65536, 65537, 2);
-        CEventServerContainer* container = Container(wrapper);
+        CEventServerContainer* container = (CEventServerContainer*)Field(wrapper, "m_pEventServerContainer");
         Assert.Equal((0, 1, 2), (container->m_MajorVersion, container->m_MinorVersion, container->m_BuildNumber));
         wrapper.Dispose();
     }
@@ -43,7 +42,7 @@ public unsafe class OpcAeManagedWrapperTests
         wrapper.SetTraceLevel(3);
         wrapper.SetClientQueueSize(500);
         wrapper.SetPerformanceTuning(true);
-        CEventServerContainer* container = Container(wrapper);
+        CEventServerContainer* container = (CEventServerContainer*)Field(wrapper, "m_pEventServerContainer");
         Assert.Equal((2, 3, 500, true), (container->m_ServerState, container->m_TraceLevel, container->m_ClientQueueSize, container->m_bPerformanceTuning));
         wrapper.Dispose();
     }
@@ -106,9 +105,10 @@ public unsafe class OpcAeManagedWrapperTests
         wrapper.AddChangedCondition(retired);
         wrapper.RetireCondition(retired);
         wrapper.RetireCondition(IntPtr.Zero);
+        Assert.Equal(2, ((CPtrArray*)Field(wrapper, "m_pArrayConToBeDeleted"))->GetSize());
         wrapper.SendEventChangedList();
         wrapper.SendEventChangedList();
-        Assert.Equal(2, Container(wrapper)->m_SentConditions);
+        Assert.Equal(2, ((CEventServerContainer*)Field(wrapper, "m_pEventServerContainer"))->m_SentConditions);
         wrapper.Dispose();
         Marshal.FreeHGlobal(changed);
     }
