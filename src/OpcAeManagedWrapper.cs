@@ -22,39 +22,39 @@ namespace QuataTro
         // Constructor
         public unsafe OpcAeManagedWrapper()
         {
-            m_pEventServerContainer = BufaceEventServerContainer.New();
+            m_pEventServerContainer = CEventServerContainer.New();
             m_pArrayCon = CPtrArray.New();
             m_pArrayConToBeDeleted = CPtrArray.New();
         }
 
         public unsafe uint GetPrimaryLanguage()
         {
-            return BufaceEventServerContainer.GetPrimaryLanguage(m_pEventServerContainer);
+            return CEventServerContainer.GetPrimaryLanguage(m_pEventServerContainer);
         }
 
         public unsafe void SetPrimaryLanguage(int lcid)
         {
-            BufaceEventServerContainer.SetPrimaryLanguage(m_pEventServerContainer, lcid);
+            CEventServerContainer.SetPrimaryLanguage(m_pEventServerContainer, lcid);
         }
 
         public unsafe uint GetAlternateLanguage()
         {
-            return BufaceEventServerContainer.GetAlternateLanguage(m_pEventServerContainer);
+            return CEventServerContainer.GetAlternateLanguage(m_pEventServerContainer);
         }
 
         public unsafe void SetAlternateLanguage(int lcid)
         {
-            BufaceEventServerContainer.SetAlternateLanguage(m_pEventServerContainer, lcid);
+            CEventServerContainer.SetAlternateLanguage(m_pEventServerContainer, lcid);
         }
 
         public unsafe int GetBufferTime()
         {
-            return (int)BufaceEventServerContainer.GetBufferTime(m_pEventServerContainer);
+            return (int)CEventServerContainer.GetBufferTime(m_pEventServerContainer);
         }
 
         public unsafe int GetMaxSize()
         {
-            return (int)BufaceEventServerContainer.GetMaxSize(m_pEventServerContainer);
+            return (int)CEventServerContainer.GetMaxSize(m_pEventServerContainer);
         }
 
         /// <summary>
@@ -65,8 +65,8 @@ namespace QuataTro
         {
             if (m_pEventServerContainer != null)
             {
-                BufaceEventServerContainer.Shutdown(m_pEventServerContainer);
-                BufaceEventServerContainer.Delete(m_pEventServerContainer);
+                CEventServerContainer.Shutdown(m_pEventServerContainer);
+                CEventServerContainer.Delete(m_pEventServerContainer);
                 m_pEventServerContainer = null;
 
             }
@@ -81,7 +81,7 @@ namespace QuataTro
 
             if (m_pEventServerContainer != null)
             {
-                BufaceEventServerContainer.SetVersion(m_pEventServerContainer, (ushort)major, (ushort)minor, (ushort)build);
+                CEventServerContainer.SetVersion(m_pEventServerContainer, (ushort)major, (ushort)minor, (ushort)build);
             }
         }
 
@@ -92,23 +92,23 @@ namespace QuataTro
         {
             if (m_pEventServerContainer != null)
             {
-                BufaceEventServerContainer.SetServerState(m_pEventServerContainer, state);
+                CEventServerContainer.SetServerState(m_pEventServerContainer, state);
             }
         }
 
         public unsafe bool StartServer()
         {
-            return BufaceEventServerContainer.StartServer(m_pEventServerContainer);
+            return CEventServerContainer.StartServer(m_pEventServerContainer);
         }
 
         public unsafe void SetTraceLevel(int level)
         {
-            BufaceEventServerContainer.SetTraceLevel(m_pEventServerContainer, level); 
+            CEventServerContainer.SetTraceLevel(m_pEventServerContainer, level); 
         }
 
         public unsafe int EventSourceQty()
         {
-            return BufaceEventServerContainer.EventSourceQty(m_pEventServerContainer);
+            return CEventServerContainer.EventSourceQty(m_pEventServerContainer);
         }
 
         /// <summary>
@@ -124,23 +124,23 @@ namespace QuataTro
             {
                 if (*tmp1 == null)
                 {
-                    *tmp1 = BufaceEventServerContainer.GetSourceListCriticalSection(m_pEventServerContainer);
+                    *tmp1 = CEventServerContainer.GetSourceListCriticalSection(m_pEventServerContainer);
                 }
             }
-            BufaceCriticalSection.Lock(m_pCriticalSectionAlarmEventServerSource);
+            CCriticalSection.Lock(m_pCriticalSectionAlarmEventServerSource);
             return true;
         }
 
         public unsafe void UnlockAlarmEventServerSource()
         {
             if (m_pEventServerContainer == null) return;
-            BufaceCriticalSection.Unlock(m_pCriticalSectionAlarmEventServerSource);
+            CCriticalSection.Unlock(m_pCriticalSectionAlarmEventServerSource);
         }
 
         public unsafe void AddEventSourceToOpcAeSymbolMap(QuataTro.Alarms.Common.OpcAeSymbolMap aesym)
         {
             COpcAlarmEventSource* pOpcAlarmEventSource = (COpcAlarmEventSource*)aesym.UnmanagedPtr;
-            BufaceEventServerContainer.AddEventSource(m_pEventServerContainer, pOpcAlarmEventSource);
+            CEventServerContainer.AddEventSource(m_pEventServerContainer, pOpcAlarmEventSource);
         }
 
         /// <summary>
@@ -149,7 +149,7 @@ namespace QuataTro
         /// </summary>
         public unsafe void SendEventChangedList()
         {
-            BufaceEventServerContainer.SendEventChangedList(m_pEventServerContainer, m_pArrayCon);
+            CEventServerContainer.SendEventChangedList(m_pEventServerContainer, m_pArrayCon);
 
             // Null entries in the retired list are skipped rather than deleted.
             for (int i = 0; i < m_pArrayConToBeDeleted->GetSize(); i++)
@@ -182,27 +182,27 @@ namespace QuataTro
 
         public unsafe void SetClientQueueSize(int size)
         {
-            BufaceEventServerContainer.SetClientQueueSize(m_pEventServerContainer, size);
+            CEventServerContainer.SetClientQueueSize(m_pEventServerContainer, size);
         }
 
         public unsafe void SetPerformanceTuning(bool enable)
         {
-            BufaceEventServerContainer.SetPerformanceTuning(m_pEventServerContainer, enable);
+            CEventServerContainer.SetPerformanceTuning(m_pEventServerContainer, enable);
         }
 
         public unsafe void UpdateAlarmEventSourceQuality(bool good)
         {
-            BufaceEventServerContainer.UpdateAlarmEventSourceQuality(m_pEventServerContainer, good);
+            CEventServerContainer.UpdateAlarmEventSourceQuality(m_pEventServerContainer, good);
         }
 
         public unsafe int SourceQty()
         {
-            return BufaceEventServerContainer.SourceQty(m_pEventServerContainer);
+            return CEventServerContainer.SourceQty(m_pEventServerContainer);
         }
 
         public unsafe void DeleteProcessAreaNodes()
         {
-            BufaceEventServerContainer.DeleteProcessAreaNodes(m_pEventServerContainer);
+            CEventServerContainer.DeleteProcessAreaNodes(m_pEventServerContainer);
         }
 
         /// <summary>

@@ -44,10 +44,7 @@ public unsafe struct CPtrArray
 public struct CCriticalSection
 {
     public nint m_hLock; // a GCHandle to the object whose monitor is the lock
-}
 
-public static class BufaceCriticalSection
-{
     public static unsafe void Lock(CCriticalSection* p)
     {
         Monitor.Enter(GCHandle.FromIntPtr(p->m_hLock).Target);
@@ -94,10 +91,7 @@ public unsafe struct CEventServerContainer
     public CPtrArray* m_pEventSources;
     public CPtrArray* m_pProcessAreaSources;
     public CCriticalSection m_SourceListSection;
-}
 
-public static class BufaceEventServerContainer
-{
     public static unsafe CEventServerContainer* New()
     {
         CEventServerContainer* p = (CEventServerContainer*)NativeMemory.AllocZeroed((nuint)sizeof(CEventServerContainer));
