@@ -118,14 +118,10 @@ namespace QuataTro
         public unsafe bool LockAlarmEventServerSource()
         {
             if (m_pEventServerContainer == null) return false;
-            // The field is pinned so its address can be written; the section is fetched from the
-            // container once and reused on later calls.
-            fixed (CCriticalSection** tmp1 = &m_pCriticalSectionAlarmEventServerSource)
+            // The section is fetched from the container once and reused on later calls.
+            if (m_pCriticalSectionAlarmEventServerSource == null)
             {
-                if (*tmp1 == null)
-                {
-                    *tmp1 = CEventServerContainer.GetSourceListCriticalSection(m_pEventServerContainer);
-                }
+                m_pCriticalSectionAlarmEventServerSource = CEventServerContainer.GetSourceListCriticalSection(m_pEventServerContainer);
             }
             CCriticalSection.Lock(m_pCriticalSectionAlarmEventServerSource);
             return true;
